@@ -298,7 +298,7 @@ namespace AlmeNex.Bridge
         private readonly JsonObject values;
         private readonly HashSet<string> read = new HashSet<string>(StringComparer.Ordinal);
 
-        public Args(JsonObject values, string where)
+        public Args(JsonObject values, string where = "params")
         {
             this.values = values;
             Where = where;
