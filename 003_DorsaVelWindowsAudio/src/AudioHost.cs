@@ -47,7 +47,7 @@ internal sealed class AudioHost : IAsyncDisposable
 
 	private void Publish() => Write(new { @event = "state", state });
 	private void Reply(string id) => Write(new { id, result = state });
-	private void FailReply(string id, AudioFailure error) => Write(new { id, error = new { code = error.Code, message = error.Message } });
+	private void FailReply(string? id, AudioFailure error) => Write(new { id, error = new { code = error.Code, message = error.Message } });
 
 	/// <summary>
 	/// An operation counts as current only while it is the active one, the host is not disposed and
@@ -161,7 +161,8 @@ internal sealed class AudioHost : IAsyncDisposable
 			// of NUL characters.
 			if (string.IsNullOrEmpty(command.Id) || Encoding.UTF8.GetByteCount(command.Id) > 160 || command.Id.Contains('\0')) throw new JsonException();
 		}
-		catch (JsonException) { throw new AudioFailure("AUDIO_PROTOCOL", Texts.Get("invalidRequest")); }
+		// A bad line is answered without an id, since it has no usable one.
+		catch (JsonException) { FailReply(null, new AudioFailure("AUDIO_PROTOCOL", Texts.Get("invalidRequest"))); return; }
 		try
 		{
 			switch (command.Method)
