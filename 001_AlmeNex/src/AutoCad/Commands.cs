@@ -162,8 +162,18 @@ internal sealed class Commands
             {
                 if (!space.IsModel) { anyNamedLayout = true; break; }
             }
+            // The paper is that of the layout in front, or of the first layout while Model is in front.
+            Space sheet = Enumerable.FirstOrDefault(spaces, (space) => !space.IsModel && space.Name == LayoutManager.Current.CurrentLayout)
+                ?? Enumerable.FirstOrDefault(spaces, (space) => !space.IsModel);
+            if (sheet != null)
+            {
+                Point2d paper = ((Layout)transaction.GetObject(sheet.Layout, OpenMode.ForRead)).PlotPaperSize;
+                units.PaperWidthMm = paper.X;
+                units.PaperHeightMm = paper.Y;
+            }
             return new Bridge.JsonObject()
                 .Set("name", Title(document))
+                .Set("id", DocumentIds.Of(document))
                 .Set("path", database.Filename)
                 .Set("timestamp", DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))
                 .Set("revision", changes.ToString(CultureInfo.InvariantCulture) + (document.IsReadOnly ? "-readonly" : ""))

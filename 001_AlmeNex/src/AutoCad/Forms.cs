@@ -381,6 +381,24 @@ sealed class Forms
         .Set("active", active != null && string.Equals(active, space.Name, StringComparison.Ordinal))
         .Set("viewports", viewports);
 
+    /// <summary>One space of the drawing as status lists it.</summary>
+    internal static JsonObject Space(Space space) => new JsonObject()
+        .Set("id", Handles.Of(space.Layout))
+        .Set("name", space.Name)
+        .Set("kind", space.IsModel ? "model" : "paper")
+        .Set("order", space.Order);
+
+    /// <summary>
+    /// A paper layout: current when its tab is in front, active when its space is the one being
+    /// drawn in (not so while a viewport on it is entered into model space).
+    /// </summary>
+    internal static JsonObject Layout(Space space, bool current, bool active) => new JsonObject()
+        .Set("id", Handles.Of(space.Layout))
+        .Set("name", space.Name)
+        .Set("order", space.Order)
+        .Set("current", current)
+        .Set("active", active);
+
     internal JsonObject LayerInfo(LayerTableRecord layer, ObjectId current, int count)
     {
         var info = new JsonObject()

@@ -1,5 +1,14 @@
 namespace AlmeNex.Drawing
 {
+    /// <summary>How a colour is given: a colour number, by layer, by block, or red, green and blue.</summary>
+    public enum ColorKind
+    {
+        Index,
+        ByLayer,
+        ByBlock,
+        Rgb
+    }
+
     /// <summary>A colour as a step names it: by layer, by block, a colour number or red, green and blue.</summary>
     public readonly struct ColorChoice
     {

@@ -128,6 +128,23 @@ namespace AlmeNex.Drawing
         /// <summary>Every name a drawing can declare, <c>"none"</c> first.</summary>
         public static IEnumerable<string> Names() => new[] { None }.Concat(Table.Select(unit => unit.Name));
 
+        /// <summary>Paper sizes by name, short side first, in millimetres.</summary>
+        private static readonly (string Name, double Short, double Long)[] Papers =
+        {
+            ("A0", 841, 1189), ("A1", 594, 841), ("A2", 420, 594), ("A3", 297, 420), ("A4", 210, 297), ("A5", 148, 210),
+            ("Letter", 215.9, 279.4), ("Legal", 215.9, 355.6), ("Tabloid", 279.4, 431.8),
+            ("ANSI C", 431.8, 558.8), ("ANSI D", 558.8, 863.6), ("ANSI E", 863.6, 1117.6),
+        };
+
+        /// <summary>The name of a paper of this size, turned either way, within a millimetre; nothing
+        /// for a size without a name.</summary>
+        public static string PaperName(double widthMm, double heightMm)
+        {
+            double shortSide = Math.Min(widthMm, heightMm);
+            double longSide = Math.Max(widthMm, heightMm);
+            return Papers.FirstOrDefault(p => Math.Abs(p.Short - shortSide) <= 1 && Math.Abs(p.Long - longSide) <= 1).Name;
+        }
+
         /// <summary>The state of a drawing given its "insunits", "lunits" and "measurement" values.
         /// Pure: a test names the state it wants rather than opening a drawing for one.</summary>
         public static UnitState Describe(int insunits, int lunits, int measurement) =>
@@ -171,6 +188,12 @@ namespace AlmeNex.Drawing
                 Length = System == "metric" ? "m" : feetAndInches ? "ft-in" : "in";
             }
         }
+
+        /// <summary>The paper the drawing is laid out on, in millimetres; nothing when it names none.</summary>
+        public double? PaperWidthMm { get; internal set; }
+
+        /// <summary>See <see cref="PaperWidthMm"/>.</summary>
+        public double? PaperHeightMm { get; internal set; }
 
         /// <summary>The raw "insunits" value — 0 is the unitless state.</summary>
         public int Insunits { get; }

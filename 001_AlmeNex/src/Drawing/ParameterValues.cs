@@ -13,7 +13,7 @@ namespace AlmeNex.Drawing
     {
         private const string WayBack = "way back";
 
-        public static string Text(object value, string name, string where, bool allowEmpty)
+        public static string Text(object value, string name, string where, bool allowEmpty = false)
         {
             // Only a string passes; empty text passes only when allowEmpty is set.
             if (!(value is string text) || !allowEmpty && text.Length == 0)
