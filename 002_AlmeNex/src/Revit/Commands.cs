@@ -323,7 +323,7 @@ namespace AlmeNex.Revit
                 LevelType => ElementTypeGroup.LevelType,
                 GridType => ElementTypeGroup.GridType,
                 StairsType => ElementTypeGroup.StairsType,
-                RailingType => ElementTypeGroup.RailingType,
+                RailingType => ElementTypeGroup.StairsRailingType,
                 DimensionType => ElementTypeGroup.LinearDimensionType,
                 _ => (ElementTypeGroup?)null,
             };

@@ -71,47 +71,47 @@ namespace Autodesk.Revit.DB
         WALL_BASE_OFFSET = -1001108,
         WALL_TOP_OFFSET = -1001109,
         WALL_ATTR_WIDTH_PARAM = -1001000,
-        FLOOR_ATTR_THICKNESS_PARAM = -1001300,
+        FLOOR_ATTR_THICKNESS_PARAM = -1001900,
         FLOOR_HEIGHTABOVELEVEL_PARAM = -1001951,
-        ROOF_ATTR_THICKNESS_PARAM = -1001301,
-        CEILING_HEIGHTABOVELEVEL_PARAM = -1007011,
+        ROOF_ATTR_THICKNESS_PARAM = -1001601,
+        CEILING_HEIGHTABOVELEVEL_PARAM = -1002300,
         HOST_AREA_COMPUTED = -1012805,
         HOST_VOLUME_COMPUTED = -1012806,
         LEVEL_PARAM = -1001952,
-        SCHEDULE_LEVEL_PARAM = -1002067,
-        INSTANCE_REFERENCE_LEVEL_PARAM = -1001375,
-        INSTANCE_SILL_HEIGHT_PARAM = -1001364,
+        SCHEDULE_LEVEL_PARAM = -1002062,
+        INSTANCE_REFERENCE_LEVEL_PARAM = -1001383,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001361,
         FAMILY_LEVEL_PARAM = -1001352,
-        FAMILY_BASE_LEVEL_PARAM = -1001384,
-        FAMILY_TOP_LEVEL_PARAM = -1001385,
-        FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001386,
-        FAMILY_WIDTH_PARAM = -1001405,
-        FAMILY_HEIGHT_PARAM = -1001406,
-        GENERIC_WIDTH = -1001590,
-        GENERIC_HEIGHT = -1001591,
-        CASEWORK_WIDTH = -1001592,
-        CASEWORK_HEIGHT = -1001593,
-        STRUCTURAL_BEAM_END0_ELEVATION = -1001543,
-        STRUCTURAL_BEAM_END1_ELEVATION = -1001544,
-        STAIRS_BASE_LEVEL_PARAM = -1007400,
-        STAIRS_TOP_LEVEL_PARAM = -1007401,
-        STAIRS_STAIRS_HEIGHT = -1007402,
+        FAMILY_BASE_LEVEL_PARAM = -1001350,
+        FAMILY_TOP_LEVEL_PARAM = -1001351,
+        FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001358,
+        FAMILY_WIDTH_PARAM = -1001301,
+        FAMILY_HEIGHT_PARAM = -1001300,
+        GENERIC_WIDTH = -1001301,
+        GENERIC_HEIGHT = -1001300,
+        CASEWORK_WIDTH = -1001301,
+        CASEWORK_HEIGHT = -1001300,
+        STRUCTURAL_BEAM_END0_ELEVATION = -1001571,
+        STRUCTURAL_BEAM_END1_ELEVATION = -1001572,
+        STAIRS_BASE_LEVEL_PARAM = -1007200,
+        STAIRS_TOP_LEVEL_PARAM = -1007201,
+        STAIRS_STAIRS_HEIGHT = -1151105,
         ROOM_NAME = -1006900,
         ROOM_NUMBER = -1006901,
         ROOM_AREA = -1006902,
-        ROOM_PERIMETER = -1006904,
+        ROOM_PERIMETER = -1006917,
         ROOM_DEPARTMENT = -1006907,
-        ROOM_OCCUPANCY = -1006905,
-        ROOM_HEIGHT = -1006911,
-        ROOM_VOLUME = -1006903,
-        VIEWER_CROP_REGION = -1005154,
-        VIEWER_CROP_REGION_VISIBLE = -1005160,
-        ELEM_TYPE_PARAM = -1002052,
+        ROOM_OCCUPANCY = -1006909,
+        ROOM_HEIGHT = -1006920,
+        ROOM_VOLUME = -1006921,
+        VIEWER_CROP_REGION = -1005090,
+        VIEWER_CROP_REGION_VISIBLE = -1005091,
+        ELEM_TYPE_PARAM = -1002050,
     }
 
     public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 4, AnalyticalModel = 5 }
 
     public enum ViewType
     {
@@ -121,15 +121,14 @@ namespace Autodesk.Revit.DB
         Internal = 214,
     }
 
-    public enum ViewFamily { Invalid = 0, ThreeDimensional = 102, FloorPlan = 109, CeilingPlan = 110, Drafting = 114 }
+    public enum ViewFamily { Invalid = 101, ThreeDimensional = 102, Drafting = 108, FloorPlan = 109, CeilingPlan = 111 }
 
     public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
 
-    /// <remarks>RailingType is named by the add-in; here it shares the stairs railing group's value.</remarks>
     public enum ElementTypeGroup
     {
         WallType = 2, RoofType = 3, FloorType = 4, CeilingType = 6, GridType = 8, LevelType = 9,
-        LinearDimensionType = 10, TextNoteType = 12, StairsRailingType = 30, RailingType = 30,
+        LinearDimensionType = 10, TextNoteType = 12, StairsRailingType = 30,
         FilledRegionType = 35, ViewType3D = 62, ViewTypeDrafting = 69, ViewTypeFloorPlan = 71,
         ViewTypeCeilingPlan = 72, StairsType = 127,
     }
@@ -149,7 +148,7 @@ namespace Autodesk.Revit.DB
     public enum TemporaryViewMode
     {
         RevealHiddenElements = 1, TemporaryHideIsolate = 2, WorksharingDisplay = 3, TemporaryViewProperties = 4,
-        RevealConstraints = 5,
+        RevealConstraints = 7,
     }
 
     public enum TransactionStatus
@@ -159,7 +158,7 @@ namespace Autodesk.Revit.DB
 
     public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
 
-    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1, ProceedWithCommit = 2, WaitForUserInput = 3 }
+    public enum FailureProcessingResult { Continue = 0, ProceedWithCommit = 1, ProceedWithRollBack = 2, WaitForUserInput = 3 }
 
     public enum DisplayUnit { IMPERIAL = 0, METRIC = 1 }
 
