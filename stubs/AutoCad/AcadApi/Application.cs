@@ -54,7 +54,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DocumentLockMode { NotLocked, Read, ProtectedAutoWrite, AutoWrite, Write, ExclusiveWrite }
+    // AutoCAD's numeric values.
+    public enum DocumentLockMode { NotLocked = 2, Read = 32, ProtectedAutoWrite = 20, AutoWrite = 1, Write = 4, ExclusiveWrite = 64 }
 
     public partial class DocumentCollectionEventArgs : EventArgs
     {

@@ -215,7 +215,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     // AutoCAD's numeric values.
-    public enum Vertex2dType { SimpleVertex = 0, CurveFitVertex = 1, SplineFitVertex = 8, SplineControlVertex = 9 }
+    public enum Vertex2dType { SimpleVertex = 0, CurveFitVertex = 3, SplineFitVertex = 2, SplineControlVertex = 1 }
     public enum Vertex3dType { SimpleVertex = 0, ControlVertex = 1, FitVertex = 2 }
 
     /// <summary>The vertices of a 2D or 3D polyline are objects of their own, owned by it.</summary>

@@ -11,18 +11,19 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
+    // AutoCAD's numeric values.
     public enum ErrorStatus
     {
-        OK,
-        InvalidInput,
-        NullObjectId,
-        NotApplicable,
-        KeyNotFound,
-        WasErased,
-        LockViolation,
-        NotOpenForWrite,
-        InvalidIndex,
-        DuplicateRecordName,
+        OK = 0,
+        InvalidInput = 3,
+        NullObjectId = 16,
+        NotApplicable = 2,
+        KeyNotFound = 22,
+        WasErased = 80,
+        LockViolation = 320,
+        NotOpenForWrite = 45,
+        InvalidIndex = 24,
+        DuplicateRecordName = 95,
     }
 
     public partial class Exception : System.Exception
@@ -68,7 +69,7 @@ namespace Autodesk.AutoCAD.Runtime
             ["Arc"] = new[] { "AcDbArc", "ARC" }, ["Circle"] = new[] { "AcDbCircle", "CIRCLE" }, ["Ellipse"] = new[] { "AcDbEllipse", "ELLIPSE" },
             ["Spline"] = new[] { "AcDbSpline", "SPLINE" }, ["Xline"] = new[] { "AcDbXline", "XLINE" }, ["Ray"] = new[] { "AcDbRay", "RAY" },
             ["Leader"] = new[] { "AcDbLeader", "LEADER" }, ["MLeader"] = new[] { "AcDbMLeader", "MULTILEADER" },
-            ["Hatch"] = new[] { "AcDbHatch", "HATCH" }, ["Region"] = new[] { "AcDbRegion", "REGION" }, ["Solid"] = new[] { "AcDbTrace", "SOLID" },
+            ["Hatch"] = new[] { "AcDbHatch", "HATCH" }, ["Region"] = new[] { "AcDbRegion", "REGION" }, ["Solid"] = new[] { "AcDbSolid", "SOLID" },
             ["Wipeout"] = new[] { "AcDbWipeout", "WIPEOUT" }, ["DBPoint"] = new[] { "AcDbPoint", "POINT" },
             ["BlockReference"] = new[] { "AcDbBlockReference", "INSERT" }, ["Table"] = new[] { "AcDbTable", "ACAD_TABLE" },
             ["AttributeReference"] = new[] { "AcDbAttribute", "ATTRIB" }, ["AttributeDefinition"] = new[] { "AcDbAttributeDefinition", "ATTDEF" },
@@ -79,7 +80,7 @@ namespace Autodesk.AutoCAD.Runtime
             ["BlockTableRecord"] = new[] { "AcDbBlockTableRecord", "BLOCK_RECORD" }, ["LayerTableRecord"] = new[] { "AcDbLayerTableRecord", "LAYER" },
             ["LinetypeTableRecord"] = new[] { "AcDbLinetypeTableRecord", "LTYPE" }, ["TextStyleTableRecord"] = new[] { "AcDbTextStyleTableRecord", "STYLE" },
             ["DimStyleTableRecord"] = new[] { "AcDbDimStyleTableRecord", "DIMSTYLE" }, ["DBDictionary"] = new[] { "AcDbDictionary", "DICTIONARY" },
-            ["BlockTable"] = new[] { "AcDbBlockTable", "" }, ["LayerTable"] = new[] { "AcDbLayerTable", "" },
+            ["DBObject"] = new[] { "AcDbObject", "" }, ["BlockTable"] = new[] { "AcDbBlockTable", "" }, ["LayerTable"] = new[] { "AcDbLayerTable", "" },
         };
 
         /// <summary>The runtime class of a managed type; types outside the API have none.</summary>
