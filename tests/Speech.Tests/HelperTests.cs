@@ -58,10 +58,18 @@ public sealed class HelperTests(ModelServer model) : IClassFixture<ModelServer>
 	{
 		using var helper = new Helper(model.Settings(), "--model-directory", model.Installed);
 		helper.Send("""{"id":"s","method":"status"}""");
-		Assert.Equal("idle", Phase(helper.Reply("s")));
-		var capabilities = helper.Event("capabilities").GetProperty("state");
-		Assert.True(capabilities.GetProperty("supported").GetBoolean());
-		Assert.Contains("de-DE", capabilities.GetProperty("availableLocales").EnumerateArray().Select(locale => locale.GetString()));
+		// The start's inventory may still run when status comes; its capabilities event then
+		// stands before or after the reply.
+		JsonElement? reply = null, capabilities = null;
+		while (reply is null || capabilities is null)
+		{
+			var line = helper.Next(candidate => candidate.TryGetProperty("id", out _) || candidate.GetProperty("event").GetString() == "capabilities");
+			if (line.TryGetProperty("id", out _)) reply = line;
+			else capabilities = line.GetProperty("state");
+		}
+		Assert.Equal("idle", Phase(reply.Value));
+		Assert.True(capabilities.Value.GetProperty("supported").GetBoolean());
+		Assert.Contains("de-DE", capabilities.Value.GetProperty("availableLocales").EnumerateArray().Select(locale => locale.GetString()));
 	}
 
 	[Fact]
