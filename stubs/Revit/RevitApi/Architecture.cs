@@ -53,7 +53,6 @@ namespace Autodesk.Revit.DB.Architecture
         public double Area => Loop() is { } loop ? Math.Abs(Shapes.SignedArea(loop.Select(s => s.A).ToList())) : 0;
         public double Perimeter => Loop()?.Sum(s => s.A.DistanceTo(s.B)) ?? 0;
         public double Volume => Area * Limit;
-        public double UnboundedHeight => Limit;
 
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options)
         {
@@ -267,8 +266,7 @@ namespace Autodesk.Revit.DB.Architecture
         private ElementId stairsId;
         private int mark;
 
-        public StairsEditScope(Document document, string transactionName) { this.document = document; Name = transactionName; }
-        public string Name { get; }
+        public StairsEditScope(Document document, string transactionName) { this.document = document; }
         public bool IsActive { get; private set; }
 
         internal static bool Editing(Document document, ElementId stairsId)

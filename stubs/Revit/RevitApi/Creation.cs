@@ -93,7 +93,7 @@ namespace Autodesk.Revit.Creation
         {
             if (symbol == null || level == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("symbol or level");
             if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
-            var instance = new FamilyInstance(document, symbol, structuralType);
+            var instance = new FamilyInstance(document, symbol);
             instance.Put("LevelId", level.Id);
             return instance;
         }

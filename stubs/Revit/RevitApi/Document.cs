@@ -123,8 +123,6 @@ namespace Autodesk.Revit.DB
             return gone.Select(e => e.Id).ToList();
         }
 
-        public ElementId Delete(ElementId elementId) => Delete(new List<ElementId> { elementId }).FirstOrDefault();
-
         public void Regenerate() => Modifying();
 
         // --- defaults -------------------------------------------------------
@@ -255,8 +253,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) { tests.Add(type.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory category) { tests.Add(new ElementCategoryFilter(category).Passes); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) { tests.Add(filter.Passes); return this; }
-        public IList<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
         public Element FirstElement() => this.FirstOrDefault();
 
         public IEnumerator<Element> GetEnumerator()
@@ -273,13 +269,10 @@ namespace Autodesk.Revit.DB
         private TransactionStatus status = TransactionStatus.Uninitialized;
         private int mark;
 
-        public Transaction(Document document, string name) { this.document = document; Name = name; }
-        public Transaction(Document document) : this(document, null) { }
+        public Transaction(Document document, string name) { this.document = document; }
 
-        public string Name { get; set; }
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => this.options = options;
-        public TransactionStatus GetStatus() => status;
         public bool HasStarted() => status != TransactionStatus.Uninitialized;
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
@@ -326,8 +319,7 @@ namespace Autodesk.Revit.DB
         private TransactionStatus status = TransactionStatus.Uninitialized;
         private int mark;
 
-        public TransactionGroup(Document document, string name) { this.document = document; Name = name; }
-        public string Name { get; set; }
+        public TransactionGroup(Document document, string name) { this.document = document; }
         public TransactionStatus GetStatus() => status;
         public bool HasStarted() => status != TransactionStatus.Uninitialized;
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
@@ -371,11 +363,9 @@ namespace Autodesk.Revit.DB
     public partial class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor { get; private set; }
-        internal bool ForcedModalHandling { get; private set; } = true;
-        internal bool ClearAfterRollback { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetForcedModalHandling(bool value) { ForcedModalHandling = value; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool value) { ClearAfterRollback = value; return this; }
+        public FailureHandlingOptions SetForcedModalHandling(bool value) => this;
+        public FailureHandlingOptions SetClearAfterRollback(bool value) => this;
     }
 
     public partial class FailureMessageAccessor
@@ -422,9 +412,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class ElementTransformUtils
     {
-        public static void MoveElement(Document document, ElementId elementToMove, XYZ translation)
-            => MoveElements(document, new List<ElementId> { elementToMove }, translation);
-
         public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
         {
             document.Modifying();
@@ -473,8 +460,6 @@ namespace Autodesk.Revit.DB
     {
         internal WorksharingTooltipInfo(string owner) { Owner = owner; }
         public string Owner { get; }
-        public string Creator => "";
-        public string LastChangedBy => "";
     }
 
     /// <summary>Worksharing: every element is the user's own but those another user holds (Document.Borrowed).</summary>
@@ -485,8 +470,6 @@ namespace Autodesk.Revit.DB
             owner = document.Borrowed.TryGetValue(elementId.Value, out var other) ? other : "";
             return owner.Length > 0 ? CheckoutStatus.OwnedByOtherUser : CheckoutStatus.OwnedByCurrentUser;
         }
-
-        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId elementId) => GetCheckoutStatus(document, elementId, out _);
 
         public static ICollection<ElementId> CheckoutElements(Document document, ICollection<ElementId> elementsToCheckout)
         {

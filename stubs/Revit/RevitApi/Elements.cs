@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public ElementId(int id) { Value = id; }
         public ElementId(long id) { Value = id; }
         public ElementId(BuiltInCategory category) { Value = (int)category; }
-        public ElementId(BuiltInParameter parameter) { Value = (int)parameter; }
         public long Value { get; }
         public int IntegerValue => (int)Value;
         public static ElementId InvalidElementId { get; } = new ElementId(-1);
@@ -53,8 +52,6 @@ namespace Autodesk.Revit.DB
                 return category;
             }
         }
-
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) => Of(categoryId);
 
         private static CategoryType TypeOf(BuiltInCategory builtIn)
         {
@@ -136,8 +133,6 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly => spec.ReadOnly(owner);
         public bool IsShared => false;
         public Guid GUID => throw new Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
-        public ElementId Id => new ElementId(spec.Definition.BuiltInParameter);
-        public Element Element => owner;
 
         private object Raw => spec.Read != null ? spec.Read(owner) : owner.Get(spec.Key);
         public bool HasValue => Raw != null;
@@ -186,7 +181,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> parameters;
         internal ParameterSet(IEnumerable<Parameter> parameters) { this.parameters = parameters.ToList(); }
-        public int Size => parameters.Count;
         public IEnumerator<Parameter> GetEnumerator() => parameters.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

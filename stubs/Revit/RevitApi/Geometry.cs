@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class XYZ
     {
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
@@ -21,7 +20,6 @@ namespace Autodesk.Revit.DB
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator *(XYZ a, double f) => new XYZ(a.X * f, a.Y * f, a.Z * f);
-        public static XYZ operator *(double f, XYZ a) => a * f;
         public double DotProduct(XYZ other) => X * other.X + Y * other.Y + Z * other.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
@@ -62,30 +60,17 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
-
-        internal static BoundingBoxXYZ Around(IEnumerable<XYZ> points, double zTop)
-        {
-            var list = points.ToList();
-            if (list.Count == 0) return null;
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(list.Min(p => p.X), list.Min(p => p.Y), list.Min(p => p.Z)),
-                Max = new XYZ(list.Max(p => p.X), list.Max(p => p.Y), Math.Max(list.Max(p => p.Z), zTop)),
-            };
-        }
     }
 
     public partial class IntersectionResult
     {
-        internal IntersectionResult(XYZ point, double distance, double parameter)
+        internal IntersectionResult(XYZ point, double distance)
         {
             XYZPoint = point;
             Distance = distance;
-            Parameter = parameter;
         }
         public XYZ XYZPoint { get; }
         public double Distance { get; }
-        public double Parameter { get; }
     }
 
     public abstract partial class Curve
@@ -125,7 +110,7 @@ namespace Autodesk.Revit.DB
         {
             double t = Math.Max(0, Math.Min(Length, (point - start).DotProduct(Direction)));
             var on = start + Direction * t;
-            return new IntersectionResult(on, on.DistanceTo(point), t);
+            return new IntersectionResult(on, on.DistanceTo(point));
         }
 
         public override IList<XYZ> Tessellate() => new List<XYZ> { start, end };
@@ -178,16 +163,14 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<ModelCurve> curves = new List<ModelCurve>();
         public void Append(ModelCurve curve) => curves.Add(curve);
-        public int Size => curves.Count;
         public IEnumerator<ModelCurve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class Plane
     {
-        private Plane(XYZ normal, XYZ origin) { Normal = normal; Origin = origin; }
-        public XYZ Normal { get; }
+        private Plane(XYZ origin) { Origin = origin; }
         public XYZ Origin { get; }
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(normal, origin);
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(origin);
     }
 }

@@ -42,7 +42,6 @@ namespace Autodesk.Revit.DB
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new CompoundStructure(layers);
         public IList<CompoundStructureLayer> GetLayers() => layers.ToList();
         public double GetWidth() => layers.Sum(l => l.Width);
-        public int LayerCount => layers.Count;
     }
 
     /// <summary>A system type made of layers.</summary>
@@ -55,7 +54,6 @@ namespace Autodesk.Revit.DB
         }
 
         public CompoundStructure GetCompoundStructure() => Get("Structure") as CompoundStructure;
-        public void SetCompoundStructure(CompoundStructure structure) => Put("Structure", structure);
         internal double Thickness => GetCompoundStructure()?.GetWidth() ?? 0;
         internal IEnumerable<ElementId> MaterialIds => GetCompoundStructure()?.GetLayers().Select(l => l.MaterialId).Where(id => id != ElementId.InvalidElementId).Distinct() ?? Enumerable.Empty<ElementId>();
     }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber => "2026";
         public string VersionBuild => "26.0.4.409";
-        public string VersionName => "Autodesk Revit 2026";
         public LanguageType Language => LanguageType.English_USA;
     }
 
@@ -121,9 +120,6 @@ namespace Autodesk.Revit.UI
             min = new XYZ(Math.Min(viewCorner1.X, viewCorner2.X), Math.Min(viewCorner1.Y, viewCorner2.Y), Math.Min(viewCorner1.Z, viewCorner2.Z));
             max = new XYZ(Math.Max(viewCorner1.X, viewCorner2.X), Math.Max(viewCorner1.Y, viewCorner2.Y), Math.Max(viewCorner1.Z, viewCorner2.Z));
         }
-
-        public void ZoomToFit() { }
-        public void Close() { }
     }
 
     public partial class UIDocument
@@ -133,7 +129,6 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
-        internal int Refreshes { get; private set; }
 
         public View ActiveView
         {
@@ -159,8 +154,7 @@ namespace Autodesk.Revit.UI
                 new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)));
         }
 
-        public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
-        public void RefreshActiveView() => Refreshes++;
+        public void RefreshActiveView() { }
     }
 
     /// <summary>A request to run a handler on the API thread of the application that made it.</summary>
@@ -183,8 +177,6 @@ namespace Autodesk.Revit.UI
                 ?? throw new Exceptions.InvalidOperationException("Attempting to create an ExternalEvent outside of a standard API execution");
             return new ExternalEvent(handler ?? throw new Exceptions.ArgumentNullException("handler"), application);
         }
-
-        public bool IsPending => pending == 1;
 
         public ExternalEventRequest Raise()
         {

@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId() : this("") { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? ""; }
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -36,11 +35,6 @@ namespace Autodesk.Revit.DB
         public static partial class String
         {
             public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
-        }
-
-        public static partial class Int
-        {
-            public static ForgeTypeId Integer { get; } = new ForgeTypeId("autodesk.spec:spec.int64-2.0.0");
         }
     }
 

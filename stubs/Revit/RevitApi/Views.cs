@@ -26,10 +26,8 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => XYZ.Zero;
         public virtual XYZ RightDirection => XYZ.BasisX;
         public virtual XYZ UpDirection => XYZ.BasisY;
-        public virtual XYZ ViewDirection => XYZ.BasisZ;
         public virtual bool CanBePrinted => true;
         public SketchPlane SketchPlane => Document.GetElement(Get("SketchPlaneId") as ElementId) as SketchPlane;
-        public int Scale => 100;
 
         public bool CropBoxActive
         {
@@ -60,8 +58,6 @@ namespace Autodesk.Revit.DB
         {
             if (mode == TemporaryViewMode.TemporaryHideIsolate) isolated = null;
         }
-
-        internal ICollection<ElementId> Isolated => isolated;
 
         internal override IEnumerable<ParameterSpec> Specs() => base.Specs().Concat(Own);
         private static readonly ParameterSpec[] Own =
@@ -95,7 +91,6 @@ namespace Autodesk.Revit.DB
         public bool IsPerspective => false;
         public override XYZ RightDirection => new XYZ(Math.Sqrt(0.5), Math.Sqrt(0.5), 0);
         public override XYZ UpDirection => new XYZ(-0.4082482904638631, 0.4082482904638631, 0.8164965809277261);
-        public override XYZ ViewDirection => new XYZ(-0.5773502691896258, 0.5773502691896258, -0.5773502691896258);
     }
 
     public partial class ViewDrafting : View
