@@ -32,7 +32,7 @@ namespace AlmeNex.Bridge.Tests
         }
 
         [Fact]
-        public void UndoPlanDeletesWhatWasCreatedThenReversesLastStepFirst()
+        public void UndoPlanReversesLastStepFirstThenDeletesWhatWasCreated()
         {
             var reversals = new List<IReadOnlyList<JsonObject>>
             {
@@ -42,7 +42,7 @@ namespace AlmeNex.Bridge.Tests
             };
             List<object> plan = UndoPlan.Build(reversals, new List<string> { "n1" }, new List<string> { "a", "b" });
             Assert.Equal(
-                "[{\"op\":\"delete\",\"ids\":[\"n1\"]},{\"op\":\"setParameters\",\"id\":\"b\"},{\"op\":\"move\",\"ids\":[\"a\"]}]",
+                "[{\"op\":\"setParameters\",\"id\":\"b\"},{\"op\":\"move\",\"ids\":[\"a\"]},{\"op\":\"delete\",\"ids\":[\"n1\"]}]",
                 JsonWriter.Write(plan));
             Assert.Empty(UndoPlan.Violations(plan, new List<string> { "n1" }, new List<string> { "a", "b" }));
             Assert.Single(UndoPlan.Violations(plan, new List<string> { "n1" }, new List<string> { "a" }));

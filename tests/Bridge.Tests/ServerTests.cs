@@ -102,7 +102,8 @@ namespace AlmeNex.Bridge.Tests
             Assert.Equal("INVALID_PARAMS", Code(Send("[1]").Item2));
             Assert.Equal("INVALID_PARAMS", Code(Send("{\"command\": \"status\", \"params\": 3}").Item2));
             Assert.Equal("UNKNOWN_COMMAND", Code(Send("{\"command\": \"explode\"}").Item2));
-            var (status, envelope) = Send("{\"command\": \"status\", \"params\": {\"text\": \"" + new string('x', 1000) + "\"}}");
+            // Far more than the sockets hold, so the answer comes while the client is still sending.
+            var (status, envelope) = Send("{\"command\": \"status\", \"params\": {\"text\": \"" + new string('x', 16 << 20) + "\"}}");
             Assert.Equal(HttpStatusCode.RequestEntityTooLarge, status);
             Assert.Equal(0, runs);
         }

@@ -224,7 +224,7 @@ namespace AlmeNex.Bridge
             return -1;
         }
 
-        private static void Answer(NetworkStream stream, int status, JsonObject envelope)
+        private void Answer(NetworkStream stream, int status, JsonObject envelope)
         {
             byte[] body = new UTF8Encoding(false).GetBytes(JsonWriter.Write(envelope));
             string head = "HTTP/1.1 " + status.ToString(CultureInfo.InvariantCulture) + " " + Reason(status) + "\r\n"
@@ -235,6 +235,20 @@ namespace AlmeNex.Bridge
             stream.Write(bytes, 0, bytes.Length);
             stream.Write(body, 0, body.Length);
             stream.Flush();
+            // A refusal may come before the client has sent its body. What it still sends is read
+            // and dropped, for at most the idle time, so that closing with unread bytes does not
+            // reset the connection before the client has read the answer.
+            if (status != 200)
+            {
+                stream.Socket.Shutdown(SocketShutdown.Send);
+                long until = Environment.TickCount64 + options.ReadIdleMs;
+                var rest = new byte[65536];
+                do
+                {
+                    stream.Socket.ReceiveTimeout = (int)Math.Max(1, until - Environment.TickCount64);
+                }
+                while (stream.Read(rest, 0, rest.Length) > 0);
+            }
         }
 
         private static string Reason(int status)

@@ -8,23 +8,24 @@ namespace AlmeNex.Bridge
 {
     /// <summary>
     /// The way back from an applied change set, as the steps of a change set that takes it back:
-    /// what was created is deleted first, then each step's reversals run, last step first.
+    /// each step's reversals run, last step first, then what was created is deleted, once nothing
+    /// that existed before rests on it any more (an element on a created layer or level).
     /// </summary>
     public static class UndoPlan
     {
         public static List<object> Build(IReadOnlyList<IReadOnlyList<JsonObject>> reversals, IReadOnlyList<string> createdIds, IReadOnlyList<string> changedIds)
         {
             var plan = new List<object>();
-            if (createdIds.Count > 0)
-            {
-                plan.Add(new JsonObject().Set("op", "delete").Set("ids", createdIds.Cast<object>().ToList()));
-            }
             for (int index = reversals.Count - 1; index >= 0; index--)
             {
                 foreach (JsonObject step in reversals[index])
                 {
                     plan.Add(step);
                 }
+            }
+            if (createdIds.Count > 0)
+            {
+                plan.Add(new JsonObject().Set("op", "delete").Set("ids", createdIds.Cast<object>().ToList()));
             }
             return plan;
         }
