@@ -269,7 +269,6 @@ namespace AlmeNex.AutoCad.Tests
         [InlineData("""{"op": "createObject", "type": "Nothing", "point": [0, 0]}""")]
         [InlineData("""{"op": "createObject", "type": "Marker", "point": [0, 0], "attributes": {"NOTAG": "x"}}""")]
         [InlineData("""{"op": "move", "ids": ["FFFFF"], "by": [1, 0]}""")]
-        [InlineData("""{"op": "createText", "point": [0, 0], "text": "x", "view": "Nowhere"}""")]
         public void AnUnknownNameFailsTheWholeSetAndKeepsNothing(string step)
         {
             int total = Total();

@@ -110,14 +110,16 @@ namespace AlmeNex.AutoCad.Tests
         {
             JsonNode types = acad.Result("types");
             JsonNode marker = types["objects"].AsArray().Single(o => (string)o["name"] == "Marker");
-            Assert.Equal(2, (int)marker["count"]);
+            // Placed counts model space only: the insert on Layout1 is not among them.
+            Assert.Equal(1, (int)marker["count"]);
             Assert.Equal("Standard", (string)types["texts"][0]["name"]);
             Assert.Equal("ISO-25", (string)types["dimensions"][0]["name"]);
             Assert.Equal(new[] { "SOLID", "ANSI31" }, Strings(types["patterns"], "name"));
             Assert.Equal(1, (int)types["patterns"][1]["count"]);
             Assert.Null(types["layers"]);
             JsonNode layers = acad.Result("types", new { categories = new[] { "layer" } })["layers"];
-            Assert.Equal(1, (int)layers.AsArray().Single(l => (string)l["name"] == "Walls")["count"]);
+            // Layer 0 holds eight of the elements; Layout1's overall viewport is no element.
+            Assert.Equal(8, (int)layers.AsArray().Single(l => (string)l["name"] == "0")["count"]);
         }
 
         [Fact]

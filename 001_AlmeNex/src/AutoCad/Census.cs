@@ -54,6 +54,9 @@ namespace AlmeNex.AutoCad
             Lookup find = new Lookup(database, transaction);
             Forms forms = new Forms(transaction, Commands.Units(database));
             HashSet<ObjectId> spaces = new HashSet<ObjectId>(find.Spaces.Select(s => s.Block));
+            // A layout's overall viewport is no element, so no layer counts it.
+            HashSet<ObjectId> overall = new HashSet<ObjectId>(find.Spaces.Select(s => s.OverallViewport));
+            ObjectId model = find.Spaces[0].Block;
 
             BlockTable blocks = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
             List<BlockTableRecord> definitions = new List<BlockTableRecord>();
@@ -62,10 +65,10 @@ namespace AlmeNex.AutoCad
                 if (id.IsErased) continue;
                 BlockTableRecord block = (BlockTableRecord)transaction.GetObject(id, OpenMode.ForRead);
                 bool space = spaces.Contains(id);
-                // Only what lies in a space is placed; what lies in a definition is nested.
+                // Only what lies in model space is placed; what lies in a definition is nested.
                 foreach (ObjectId member in block)
                 {
-                    if (member.IsErased) continue;
+                    if (member.IsErased || overall.Contains(member)) continue;
                     if (space)
                     {
                         Entity entity = (Entity)transaction.GetObject(member, OpenMode.ForRead);
@@ -74,7 +77,7 @@ namespace AlmeNex.AutoCad
                         if (member.ObjectClass.IsDerivedFrom(References) && !(entity is Table))
                         {
                             BlockReference reference = (BlockReference)entity;
-                            Count(Placed, reference.BlockTableRecord);
+                            if (id == model) Count(Placed, reference.BlockTableRecord);
                             Array(reference, transaction);
                         }
                     }

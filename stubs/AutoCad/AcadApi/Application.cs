@@ -65,14 +65,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
 
-    public sealed partial class DocumentCollection : IEnumerable
+    public sealed partial class DocumentCollection
     {
-        private readonly List<Document> documents = new List<Document>();
-
         public Document MdiActiveDocument { get; private set; }
-        public int Count => documents.Count;
 
-        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
+        // The stand-in never closes its drawing, so this event never comes.
+        public event DocumentCollectionEventHandler DocumentToBeDestroyed { add { } remove { } }
 
         /// <summary>Opens a document on the database and puts it in front.</summary>
         public Document Add(Database database, string name)
@@ -80,24 +78,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
             // A drawing just opened counts as unchanged.
             database.Dbmod = 0;
             Document document = new Document(database, name);
-            documents.Add(document);
             MdiActiveDocument = document;
             HostApplicationServices.WorkingDatabase = database;
             return document;
         }
-
-        public void Close(Document document)
-        {
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
-            documents.Remove(document);
-            MdiActiveDocument = documents.LastOrDefault();
-            HostApplicationServices.WorkingDatabase = MdiActiveDocument?.Database;
-        }
-
-        public IEnumerator GetEnumerator() => documents.ToList().GetEnumerator();
     }
 
-    /// <summary>The document's transactions; the same as its database's.</summary>
+    /// <summary>A lock on the document, held until it is disposed.</summary>
     public sealed partial class DocumentLock : IDisposable
     {
         private readonly Document document;
@@ -114,7 +101,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             Database = database;
             Name = name;
-            Editor = new Editor(this);
+            Editor = new Editor();
         }
 
         public Database Database { get; }
@@ -123,8 +110,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsReadOnly { get; set; }
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
         public IntPtr UnmanagedObject { get; } = new IntPtr(Environment.TickCount64 & 0x7fffffff ^ 0x5a5a);
-
-        public DocumentLock LockDocument() => LockDocument(DocumentLockMode.Write, null, null, false);
 
         public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails)
         {
@@ -157,7 +142,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly ObjectId[] ids;
         internal SelectionSet(ObjectId[] ids) { this.ids = ids; }
-        public int Count => ids.Length;
         public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
     }
 
@@ -171,13 +155,8 @@ namespace Autodesk.AutoCAD.EditorInput
     /// <summary>The document's editor: its implied selection and, per layout, its current view.</summary>
     public sealed partial class Editor
     {
-        private readonly ApplicationServices.Document document;
         private ObjectId[] implied = new ObjectId[0];
         private readonly Dictionary<string, ViewTableRecord> views = new Dictionary<string, ViewTableRecord>(StringComparer.OrdinalIgnoreCase);
-
-        internal Editor(ApplicationServices.Document document) { this.document = document; }
-
-        public ApplicationServices.Document Document => document;
 
         public PromptSelectionResult SelectImplied()
         {

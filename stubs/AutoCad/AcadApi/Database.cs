@@ -59,12 +59,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class ObjectIdCollection : IEnumerable<ObjectId>
     {
         private readonly List<ObjectId> ids = new List<ObjectId>();
-        public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) { this.ids.AddRange(ids); }
         public int Count => ids.Count;
         public ObjectId this[int index] => ids[index];
         public int Add(ObjectId id) { ids.Add(id); return ids.Count - 1; }
-        public bool Contains(ObjectId id) => ids.Contains(id);
         public IEnumerator<ObjectId> GetEnumerator() => ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -144,8 +141,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private long seed = 1;
         private UnitsValue insunits = UnitsValue.Undefined;
 
-        public Database() : this(false, true) { }
-
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager(this);
@@ -154,10 +149,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             LinetypeTableId = Add(new LinetypeTable(), ObjectId.Null);
             TextStyleTableId = Add(new TextStyleTable(), ObjectId.Null);
             DimStyleTableId = Add(new DimStyleTable(), ObjectId.Null);
-            NamedObjectsDictionaryId = Add(new DBDictionary(), ObjectId.Null);
-            DBDictionary named = (DBDictionary)NamedObjectsDictionaryId.Target;
-            LayoutDictionaryId = Add(new DBDictionary(), NamedObjectsDictionaryId);
-            named.entries["ACAD_LAYOUT"] = LayoutDictionaryId;
+            LayoutDictionaryId = Add(new DBDictionary(), ObjectId.Null);
             Layer(LayerTableRecord.Zero);
         }
 
@@ -174,7 +166,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LinetypeTableId { get; }
         public ObjectId TextStyleTableId { get; }
         public ObjectId DimStyleTableId { get; }
-        public ObjectId NamedObjectsDictionaryId { get; }
         public ObjectId LayoutDictionaryId { get; }
         public IntPtr UnmanagedObject { get; } = new IntPtr(Environment.TickCount64 & 0x7fffffff);
 
@@ -460,8 +451,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Dictionary<string, ObjectId> entries = new Dictionary<string, ObjectId>();
 
-        public int Count => entries.Count;
-        public bool Contains(string key) => entries.Keys.Any(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase));
 
         public ObjectId SetAt(string key, DBObject value)
         {

@@ -77,8 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return null;
         }
 
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
-
         public void SetDatabaseDefaults(Database database)
         {
             if (database?.Clayer.Target is LayerTableRecord current) layer = current.Name;
@@ -117,8 +115,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed partial class Line : Curve
     {
-        public Line() { }
-        public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
         public double Length => StartPoint.DistanceTo(EndPoint);
         public override double EndParam => Length;
         public override double GetDistanceAtParameter(double param) => param;
@@ -132,9 +128,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal List<(Point2d Point, double Bulge, double StartWidth, double EndWidth)> vertices =
             new List<(Point2d Point, double Bulge, double StartWidth, double EndWidth)>();
         private bool closed;
-
-        public Polyline() { }
-        public Polyline(int vertices) { }
 
         public int NumberOfVertices => vertices.Count;
         public double Elevation { get; set; }
@@ -205,12 +198,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override void TransformBy(Matrix3d t)
         {
+            double elevation = vertices.Count > 0 ? GetPoint3dAt(0).TransformBy(t).Z : Elevation;
             for (int i = 0; i < vertices.Count; i++)
             {
                 Point3d p = GetPoint3dAt(i).TransformBy(t);
                 SetPointAt(i, p.Convert2d());
             }
-            if (vertices.Count > 0) Elevation = GetPoint3dAt(0).TransformBy(Matrix3d.Identity).Z;
+            Elevation = elevation;
         }
     }
 
@@ -263,7 +257,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Circle : Curve
     {
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
@@ -279,11 +272,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed partial class Arc : Curve
     {
-        public Arc() { }
-        public Arc(Point3d center, double radius, double startAngle, double endAngle)
-        {
-            Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle;
-        }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public double StartAngle { get; set; }
@@ -340,7 +328,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal List<Point3d> points = new List<Point3d>();
         public string DimensionStyleName { get; set; } = "ISO-25";
-        public void AppendVertex(Point3d point) => points.Add(point);
         public Point3d FirstVertex => points.FirstOrDefault();
         public Point3d LastVertex => points.LastOrDefault();
         internal override IEnumerable<Point3d> Outline() => points;
@@ -426,7 +413,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             string[] lines = Text.Split('\n');
             double width = Width > 0 ? Width : 0.6 * TextHeight * lines.Max(l => l.TrimEnd('\r').Length);
             double height = TextHeight * (1 + 1.667 * (lines.Length - 1));
-            return new[] { Location, Location + new Vector3d(width, -height, 0) };
+            Vector3d along = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0), down = new Vector3d(Math.Sin(Rotation), -Math.Cos(Rotation), 0);
+            return new[] { Location, Location + width * along, Location + height * down, Location + width * along + height * down };
         }
 
         public override void TransformBy(Matrix3d t)
@@ -473,7 +461,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint;
             DimensionText = dimensionText; DimensionStyle = dimensionStyle;
-            TextPosition = new Point3d((xLine1Point.X + xLine2Point.X) / 2, (xLine1Point.Y + xLine2Point.Y) / 2, 0) + (dimLinePoint - xLine2Point);
         }
         public Point3d XLine1Point { get; set; }
         public Point3d XLine2Point { get; set; }
@@ -489,7 +476,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d t)
         {
             XLine1Point = XLine1Point.TransformBy(t); XLine2Point = XLine2Point.TransformBy(t);
-            DimLinePoint = DimLinePoint.TransformBy(t); TextPosition = TextPosition.TransformBy(t);
+            DimLinePoint = DimLinePoint.TransformBy(t);
         }
     }
 
@@ -533,7 +520,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly BlockReference owner;
         internal AttributeCollection(BlockReference owner) { this.owner = owner; }
-        public int Count => owner.attributes.Count;
 
         public ObjectId AppendAttribute(AttributeReference attribute)
         {
@@ -560,7 +546,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed partial class DynamicBlockReferencePropertyCollection : IEnumerable<DynamicBlockReferenceProperty>
     {
         internal List<DynamicBlockReferenceProperty> properties = new List<DynamicBlockReferenceProperty>();
-        public int Count => properties.Count;
         public IEnumerator<DynamicBlockReferenceProperty> GetEnumerator() => properties.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -633,8 +618,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed partial class DBPoint : Entity
     {
-        public DBPoint() { }
-        public DBPoint(Point3d position) { Position = position; }
         public Point3d Position { get; set; }
         internal override IEnumerable<Point3d> Outline() => new[] { Position };
         public override void TransformBy(Matrix3d t) => Position = Position.TransformBy(t);
@@ -649,14 +632,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed partial class Point2dCollection : List<Point2d>
     {
-        public Point2dCollection() { }
-        public Point2dCollection(Point2d[] points) : base(points) { }
     }
 
     public sealed partial class DoubleCollection : List<double>
     {
-        public DoubleCollection() { }
-        public DoubleCollection(double[] values) : base(values) { }
     }
 
     /// <summary>A hatch: a pattern over loops of straight edges.</summary>
@@ -665,7 +644,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal List<Point2d[]> loops = new List<Point2d[]>();
 
         public string PatternName { get; private set; } = "SOLID";
-        public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
         public double PatternScale { get; set; } = 1;
         public double PatternAngle { get; set; }
         public double PatternSpace { get; set; } = 1;
@@ -680,21 +658,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (type == HatchPatternType.PreDefined && !PatternNames.Contains(name, StringComparer.OrdinalIgnoreCase))
                 throw new AcException(ErrorStatus.InvalidInput, "no hatch pattern '" + name + "'");
-            PatternType = type;
             PatternName = type == HatchPatternType.PreDefined ? name.ToUpperInvariant() : name;
         }
 
         public void AppendLoop(HatchLoopTypes type, Point2dCollection vertices, DoubleCollection bulges) =>
             loops.Add(vertices.ToArray());
-
-        /// <summary>A loop from curves that are polylines or lines, by their vertices.</summary>
-        public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids)
-        {
-            List<Point2d> points = new List<Point2d>();
-            foreach (ObjectId id in ids)
-                foreach (Point3d p in ((Entity)id.Target).Outline()) points.Add(p.Convert2d());
-            loops.Add(points.ToArray());
-        }
 
         public void EvaluateHatch(bool underEstimateNumLines) { }
 

@@ -8,7 +8,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d other) => Math.Sqrt((X - other.X) * (X - other.X) + (Y - other.Y) * (Y - other.Y));
         public override string ToString() => "(" + X + "," + Y + ")";
     }
@@ -71,8 +70,6 @@ namespace Autodesk.AutoCAD.Geometry
         private double[] Values => m ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 
         public static Matrix3d Identity => new Matrix3d(null);
-
-        public double this[int row, int column] => Values[row * 4 + column];
 
         internal Point3d Apply(Point3d p)
         {

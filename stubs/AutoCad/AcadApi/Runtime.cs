@@ -14,14 +14,11 @@ namespace Autodesk.AutoCAD.Runtime
     // AutoCAD's numeric values.
     public enum ErrorStatus
     {
-        OK = 0,
         InvalidInput = 3,
         NullObjectId = 16,
         NotApplicable = 2,
         KeyNotFound = 22,
         WasErased = 80,
-        LockViolation = 320,
-        NotOpenForWrite = 45,
         InvalidIndex = 24,
         DuplicateRecordName = 95,
     }
