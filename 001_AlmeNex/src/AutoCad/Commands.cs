@@ -185,7 +185,8 @@ internal sealed class Commands
                     .Set("widthMm", units.PaperWidthMm)
                     .Set("heightMm", units.PaperHeightMm))
                 .Set("scale", new Bridge.JsonObject()
-                    .Set("value", 1.0 / Convert.ToDouble(Variable("DIMSCALE"), CultureInfo.InvariantCulture))
+                    // DIMSCALE 0 scales dimensions by the viewport, so there is no drawing scale.
+                    .Set("value", Convert.ToDouble(Variable("DIMSCALE"), CultureInfo.InvariantCulture) is double dimscale && dimscale != 0 ? 1.0 / dimscale : (double?)null)
                     .Set("source", "dimscale"))
                 .Set("spaces", Enumerable.ToList(Enumerable.Select(spaces, Forms.Space)))
                 .Set("layouts", anyNamedLayout ? Enumerable.ToList(Enumerable.Select(Enumerable.Select(Enumerable.Where(spaces, (space) => !space.IsModel), (space) => Forms.Layout(space, LayoutManager.Current.CurrentLayout == space.Name, space.Block == database.CurrentSpaceId)), (value) => (Bridge.JsonObject)value)) : null);

@@ -140,7 +140,9 @@ sealed class Forms
         {
             case DBText text: return text.TextString;
             case MText text: return text.Text;
-            case MLeader leader when leader.ContentType == ContentType.MTextContent: return leader.MText?.Text;
+            case MLeader leader when leader.ContentType == ContentType.MTextContent:
+                // The leader hands out a copy of its text, which is disposed once read.
+                using (MText? content = leader.MText) return content?.Text;
             case Dimension dimension: return DisplayedText(dimension);
             default: return null;
         }
