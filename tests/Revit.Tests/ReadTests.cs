@@ -216,8 +216,12 @@ namespace AlmeNex.Revit.Tests
                 view.CropBoxActive = true;
                 return transaction.Commit();
             });
+            // The shown region of the window is exported, not the whole uncropped plan.
+            var zoom = revit.Invoke(app => app.ActiveUIDocument.GetOpenUIViews()
+                .First(v => v.ViewId == app.ActiveUIDocument.ActiveView.Id).GetZoomCorners());
             var image = revit.Result("image", new { width = 200 });
             Assert.Equal("plan", (string)image["view"]["kind"]);
+            Assert.Equal((int)System.Math.Round(200 * (zoom[1].Y - zoom[0].Y) / (zoom[1].X - zoom[0].X)), (int)image["height"]);
             Assert.True(revit.Invoke(app => app.ActiveUIDocument.ActiveView.CropBoxActive));
         }
     }

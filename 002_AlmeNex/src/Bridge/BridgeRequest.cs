@@ -91,7 +91,7 @@ namespace AlmeNex.Bridge
             {
                 // Any non-number, such as a string, becomes -1 and so fails the check below.
                 double value = limit is double ? (double)limit : -1;
-                if (value < 1)
+                if (value <= 0)
                 {
                     throw BridgeException.Invalid("timeoutMs must be a positive number");
                 }

@@ -604,8 +604,8 @@ namespace AlmeNex.Revit
                 return;
             }
             // This path is reached only for the active plan with a selection, which is exported as
-            // the current view instead of as a set of one view.
-            options.ExportRange = ExportRange.CurrentView;
+            // the visible region of the current view instead of as a set of one view.
+            options.ExportRange = ExportRange.VisibleRegionOfCurrentView;
             if (!view.CropBoxActive)
             {
                 document.ExportImage(options);

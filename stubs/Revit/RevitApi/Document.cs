@@ -48,6 +48,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The view the user has open, kept here for exports of the current view.</summary>
         internal View ActiveView { get; set; }
+        internal List<Autodesk.Revit.UI.UIView> Windows { get; } = new List<Autodesk.Revit.UI.UIView>();
 
         internal void Close() => closed = true;
         internal void Saved() => IsModified = false;
@@ -171,9 +172,12 @@ namespace Autodesk.Revit.DB
             foreach (var view in views)
             {
                 if (!view.CanBePrinted) throw new Exceptions.ArgumentException("The view '" + view.Name + "' cannot be printed.");
+                // The visible region takes the window's zoom; otherwise the view's whole extent.
+                double aspect = options.ExportRange == ExportRange.VisibleRegionOfCurrentView
+                    ? Windows.First(w => w.ViewId == view.Id).Aspect() : view.Aspect();
                 int width = options.PixelSize;
-                int height = Math.Max(1, (int)Math.Round(width * view.Aspect()));
-                if (options.FitDirection == FitDirectionType.Vertical) (width, height) = (Math.Max(1, (int)Math.Round(options.PixelSize / view.Aspect())), options.PixelSize);
+                int height = Math.Max(1, (int)Math.Round(width * aspect));
+                if (options.FitDirection == FitDirectionType.Vertical) (width, height) = (Math.Max(1, (int)Math.Round(options.PixelSize / aspect)), options.PixelSize);
                 string name = options.FilePath + " - " + view.ViewType + " - " + string.Concat(view.Name.Split(System.IO.Path.GetInvalidFileNameChars())) + ".png";
                 System.IO.File.WriteAllBytes(name, Png.Blank(width, height));
             }

@@ -114,6 +114,7 @@ namespace Autodesk.Revit.UI
 
         public ElementId ViewId { get; }
         public IList<XYZ> GetZoomCorners() => new List<XYZ> { min, max };
+        internal double Aspect() => (max.Y - min.Y) / (max.X - min.X);
 
         public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2)
         {
@@ -124,9 +125,8 @@ namespace Autodesk.Revit.UI
 
     public partial class UIDocument
     {
-        private readonly List<UIView> open = new List<UIView>();
-
         public UIDocument(Document document) { Document = document; }
+        private List<UIView> open => Document.Windows;
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
