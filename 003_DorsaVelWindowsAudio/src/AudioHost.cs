@@ -184,7 +184,8 @@ internal sealed class AudioHost : IAsyncDisposable
 					{
 						var operation = new Operation(command.Id, locale, command.Method);
 						active = operation;
-						state = state with { Locale = locale, Phase = "preparing", PreparationStage = "checking-locale", Transcript = "", Error = null, UtteranceId = operation.Id, Mode = "dictation" };
+						// While speech is unsupported, the error keeps the reason that RunAsync reports.
+						state = state with { Locale = locale, Phase = "preparing", PreparationStage = "checking-locale", Transcript = "", Error = state.Supported ? null : state.Error, UtteranceId = operation.Id, Mode = "dictation" };
 						Publish();
 						operation.Worker = Task.Run(() => RunAsync(operation, command.Path));
 					}
@@ -398,7 +399,8 @@ internal sealed class AudioHost : IAsyncDisposable
 		{
 			previous = active;
 			active = null;
-			state = state with { Phase = "idle", PreparationStage = null, Transcript = "", Error = null, UtteranceId = null };
+			// While speech is unsupported, the error keeps the reason that RunAsync reports.
+			state = state with { Phase = "idle", PreparationStage = null, Transcript = "", Error = state.Supported ? null : state.Error, UtteranceId = null };
 		}
 		if (previous is not null)
 		{
