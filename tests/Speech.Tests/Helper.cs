@@ -11,6 +11,8 @@ internal sealed class Helper : IDisposable
 {
 	private readonly Process process;
 	private readonly BlockingCollection<JsonElement> lines = new();
+	// Set before the kill: a killed helper may leave half a line, which no test reads.
+	private volatile bool closing;
 
 	public Helper(IDictionary<string, string?> settings, params string[] arguments)
 	{
@@ -18,7 +20,7 @@ internal sealed class Helper : IDisposable
 		process.OutputDataReceived += (_, line) =>
 		{
 			if (line.Data is null) lines.CompleteAdding();
-			else lines.Add(JsonDocument.Parse(line.Data).RootElement.Clone());
+			else if (!closing) lines.Add(JsonDocument.Parse(line.Data).RootElement.Clone());
 		};
 		process.BeginOutputReadLine();
 	}
@@ -65,6 +67,7 @@ internal sealed class Helper : IDisposable
 
 	public void Dispose()
 	{
+		closing = true;
 		if (!process.HasExited) process.Kill();
 		process.WaitForExit();
 		process.Dispose();
