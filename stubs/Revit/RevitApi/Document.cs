@@ -48,6 +48,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The view the user has open, kept here for exports of the current view.</summary>
         internal View ActiveView { get; set; }
+        /// <summary>The open windows of the document, whose zoom an export of the visible region takes.</summary>
         internal List<Autodesk.Revit.UI.UIView> Windows { get; } = new List<Autodesk.Revit.UI.UIView>();
 
         internal void Close() => closed = true;

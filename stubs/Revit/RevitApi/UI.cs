@@ -126,7 +126,6 @@ namespace Autodesk.Revit.UI
     public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; }
-        private List<UIView> open => Document.Windows;
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
@@ -137,19 +136,19 @@ namespace Autodesk.Revit.UI
             {
                 if (value == null || value.Document != Document || value.IsTemplate || !value.IsValidObject)
                     throw new Exceptions.ArgumentException("The view cannot be made active.");
-                if (open.All(v => v.ViewId != value.Id)) open.Add(new UIView(value));
+                if (Document.Windows.All(v => v.ViewId != value.Id)) Document.Windows.Add(new UIView(value));
                 Document.ActiveView = value;
             }
         }
 
-        public IList<UIView> GetOpenUIViews() => open.Where(v => Document.GetElement(v.ViewId) != null).ToList();
+        public IList<UIView> GetOpenUIViews() => Document.Windows.Where(v => Document.GetElement(v.ViewId) != null).ToList();
 
         /// <summary>Zooms the active window to the elements' boxes.</summary>
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             var boxes = elementIds.Select(Document.GetElement).Where(e => e != null).Select(e => e.get_BoundingBox(ActiveView)).Where(b => b != null).ToList();
             if (boxes.Count == 0) throw new Exceptions.ArgumentException("No element can be shown.");
-            var window = open.First(v => v.ViewId == ActiveView.Id);
+            var window = Document.Windows.First(v => v.ViewId == ActiveView.Id);
             window.ZoomAndCenterRectangle(new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
                 new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)));
         }
