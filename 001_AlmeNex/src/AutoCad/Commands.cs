@@ -125,7 +125,7 @@ internal sealed class Commands
             .Set("protocol", 1)
             .Set("commands", new List<object>(Drawing.Dialect.Commands.Cast<object>()))
             .Set("operations", new List<object>(Drawing.Dialect.Operations.Cast<object>()))
-            .Set("document", document == null ? (Bridge.JsonObject)null : DocumentInfo(document));
+            .Set("document", document == null ? null : DocumentInfo(document));
         // Faults are added only when the log has something to report.
         Bridge.JsonObject report = faults.Report();
         return report == null ? status : status.Set("faults", report);
@@ -189,7 +189,7 @@ internal sealed class Commands
                     .Set("value", Convert.ToDouble(Variable("DIMSCALE"), CultureInfo.InvariantCulture) is double dimscale && dimscale != 0 ? 1.0 / dimscale : (double?)null)
                     .Set("source", "dimscale"))
                 .Set("spaces", Enumerable.ToList(Enumerable.Select(spaces, Forms.Space)))
-                .Set("layouts", anyNamedLayout ? Enumerable.ToList(Enumerable.Select(Enumerable.Select(Enumerable.Where(spaces, (space) => !space.IsModel), (space) => Forms.Layout(space, LayoutManager.Current.CurrentLayout == space.Name, space.Block == database.CurrentSpaceId)), (value) => (Bridge.JsonObject)value)) : null);
+                .Set("layouts", anyNamedLayout ? Enumerable.ToList(Enumerable.Select(Enumerable.Where(spaces, (space) => !space.IsModel), (space) => Forms.Layout(space, LayoutManager.Current.CurrentLayout == space.Name, space.Block == database.CurrentSpaceId))) : null);
         });
     }
 
@@ -216,7 +216,7 @@ internal sealed class Commands
             // Selected objects are ordered by space order and then by handle, so the result is the
             // same whatever order they were picked in; ids that no longer resolve to an object are
             // dropped.
-            List<(Entity, Space)> selected = Enumerable.ToList(Enumerable.ThenBy(Enumerable.OrderBy(Enumerable.Select(Enumerable.Cast<Entity>(Enumerable.Where(Enumerable.Select(ids, (ObjectId id) => find.Element(Handles.Of(id))), (Entity e) => e != null)), (Entity e) => (e, find.SpaceOfBlock(e.OwnerId))), (p) => p.Item2.Order), (p) => p.Item1.ObjectId.Handle.Value));
+            List<(Entity, Space)> selected = Enumerable.ToList(Enumerable.ThenBy(Enumerable.OrderBy(Enumerable.Select(Enumerable.Where(Enumerable.Select(ids, (ObjectId id) => find.Element(Handles.Of(id))), (Entity e) => e != null), (Entity e) => (e, find.SpaceOfBlock(e.OwnerId))), (p) => p.Item2.Order), (p) => p.Item1.ObjectId.Handle.Value));
             return new Bridge.JsonObject()
                 .Set("total", selected.Count)
                 .Set("elements", Enumerable.ToList<object>(Enumerable.Select(Enumerable.Take(selected, limit), (p) => shape.Element(p.Item1, p.Item2, false))));
@@ -520,7 +520,7 @@ internal sealed class Commands
             Lookup find = new Lookup(document.Database, transaction);
             string current = LayoutManager.Current.CurrentLayout;
             Space view = find.Spaces.FirstOrDefault((s) => s.Name == current);
-            return view == null ? (Bridge.JsonObject)null : Forms.View(view, current, Viewports(transaction, view));
+            return view == null ? null : Forms.View(view, current, Viewports(transaction, view));
         });
     }
 
