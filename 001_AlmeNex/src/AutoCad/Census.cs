@@ -38,7 +38,7 @@ namespace AlmeNex.AutoCad
         /// One type entry per name: block definitions as objects, text styles as texts, dimension
         /// styles as dimensions; keyed by category and name, so equal names of two kinds stay apart.
         /// </summary>
-        internal Dictionary<string, JsonObject> Blocks { get; } = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
+        internal Dictionary<string, JsonObject> Types { get; } = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
 
         /// <summary>One entry per layer, by name, with the number of entities on it.</summary>
         internal Dictionary<string, JsonObject> Layers { get; } = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
@@ -129,7 +129,7 @@ namespace AlmeNex.AutoCad
                 .Set("nativeCategory", Kinds.Native(record.GetRXClass()))
                 .Set("name", record.Name)
                 .Set("isDefault", isDefault);
-            Blocks[category + ":" + record.Name] = entry;
+            Types[category + ":" + record.Name] = entry;
             return entry;
         }
 

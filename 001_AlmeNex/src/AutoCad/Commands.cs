@@ -212,14 +212,14 @@ internal sealed class Commands
         return Read(document, (Transaction transaction) =>
         {
             Lookup find = new Lookup(document.Database, transaction);
-            Forms shape = new Forms(transaction, Units(document.Database));
+            Forms forms = new Forms(transaction, Units(document.Database));
             // Selected objects are ordered by space order and then by handle, so the result is the
             // same whatever order they were picked in; ids that no longer resolve to an object are
             // dropped.
-            List<(Entity, Space)> selected = Enumerable.ToList(Enumerable.ThenBy(Enumerable.OrderBy(Enumerable.Select(Enumerable.Where(Enumerable.Select(ids, (ObjectId id) => find.Element(Handles.Of(id))), (Entity e) => e != null), (Entity e) => (e, find.SpaceOfBlock(e.OwnerId))), (p) => p.Item2.Order), (p) => p.Item1.ObjectId.Handle.Value));
+            List<(Entity Entity, Space Space)> selected = Enumerable.ToList(Enumerable.ThenBy(Enumerable.OrderBy(Enumerable.Select(Enumerable.Where(Enumerable.Select(ids, (ObjectId id) => find.Element(Handles.Of(id))), (Entity e) => e != null), (Entity e) => (Entity: e, Space: find.SpaceOfBlock(e.OwnerId))), (p) => p.Space.Order), (p) => p.Entity.ObjectId.Handle.Value));
             return new Bridge.JsonObject()
                 .Set("total", selected.Count)
-                .Set("elements", Enumerable.ToList<object>(Enumerable.Select(Enumerable.Take(selected, limit), (p) => shape.Element(p.Item1, p.Item2, false))));
+                .Set("elements", Enumerable.ToList<object>(Enumerable.Select(Enumerable.Take(selected, limit), (p) => forms.Element(p.Entity, p.Space, false))));
         });
     }
 
@@ -240,7 +240,7 @@ internal sealed class Commands
         return Read(document, (Transaction transaction) =>
         {
             Lookup find = new Lookup(database, transaction);
-            Forms shape = new Forms(transaction, Units(database));
+            Forms forms = new Forms(transaction, Units(database));
             List<Space> spaces = viewName == null ? Enumerable.ToList(find.Spaces) : new List<Space> { find.Layout(viewName, "params") };
             HashSet<ObjectId> blocks = new HashSet<ObjectId>(Enumerable.Select(spaces, (s) => s.Block));
             // A named layer is checked before scanning, so a wrong name is an error rather than an
@@ -262,10 +262,10 @@ internal sealed class Commands
                 Entity entity = open ?? (Entity)transaction.GetObject(id, OpenMode.ForRead);
                 if (category == "object" && wanted != null && !wanted.Contains(Kinds.Category(entity, transaction))) return false;
                 if (layerName != null && !string.Equals(entity.Layer, layerName, StringComparison.Ordinal)) return false;
-                return text == null || Matches(entity, shape, text);
+                return text == null || Matches(entity, forms, text);
             }
 
-            List<(int, long, ObjectId, Space)> matched = new List<(int, long, ObjectId, Space)>();
+            List<(int Order, long Handle, ObjectId Id, Space Space)> matched = new List<(int Order, long Handle, ObjectId Id, Space Space)>();
             if (ids != null)
             {
                 // The same object named twice must not count twice.
@@ -293,9 +293,9 @@ internal sealed class Commands
             }
             // Sorting by space order and then handle keeps paging with offset stable between
             // calls.
-            matched.Sort((a, b) => a.Item1 != b.Item1 ? a.Item1.CompareTo(b.Item1) : a.Item2.CompareTo(b.Item2));
+            matched.Sort((a, b) => a.Order != b.Order ? a.Order.CompareTo(b.Order) : a.Handle.CompareTo(b.Handle));
 
-            List<object> result = Enumerable.ToList<object>(Enumerable.Select(Enumerable.Take(Enumerable.Skip(matched, offset), limit), (f) => shape.Element((Entity)transaction.GetObject(f.Item3, OpenMode.ForRead), f.Item4, false)));
+            List<object> result = Enumerable.ToList<object>(Enumerable.Select(Enumerable.Take(Enumerable.Skip(matched, offset), limit), (f) => forms.Element((Entity)transaction.GetObject(f.Id, OpenMode.ForRead), f.Space, false)));
             // The total counts every match before offset and limit are applied.
             return new Bridge.JsonObject().Set("total", matched.Count).Set("offset", offset).Set("elements", result);
         });
@@ -353,7 +353,7 @@ internal sealed class Commands
         return Read(document, (Transaction transaction) =>
         {
             Lookup find = new Lookup(document.Database, transaction);
-            Forms shape = new Forms(transaction, Units(document.Database));
+            Forms forms = new Forms(transaction, Units(document.Database));
             List<object> detailed = new List<object>();
             List<object> missing = new List<object>();
             foreach (string id in ids)
@@ -362,7 +362,7 @@ internal sealed class Commands
                 // Unknown ids are reported back under missing rather than failing the whole
                 // request.
                 if (entity == null) { missing.Add(id); continue; }
-                detailed.Add(shape.Details(entity, find.SpaceOfBlock(entity.OwnerId)));
+                detailed.Add(forms.Details(entity, find.SpaceOfBlock(entity.OwnerId)));
             }
             return new Bridge.JsonObject().Set("elements", detailed).Set("missing", missing);
         });
@@ -382,10 +382,10 @@ internal sealed class Commands
         return Read(document, (Transaction transaction) =>
         {
             Census census = new Census(transaction, database);
-            List<object> objects = census.Blocks.Where((b) => object.Equals(b.Value["category"], "object")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
-            List<object> texts = census.Blocks.Where((b) => object.Equals(b.Value["category"], "text")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
-            List<object> dimensions = census.Blocks.Where((b) => object.Equals(b.Value["category"], "dimension")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
-            List<object> shapes = census.Blocks.Where((b) => object.Equals(b.Value["category"], "shape")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
+            List<object> objects = census.Types.Where((b) => object.Equals(b.Value["category"], "object")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
+            List<object> texts = census.Types.Where((b) => object.Equals(b.Value["category"], "text")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
+            List<object> dimensions = census.Types.Where((b) => object.Equals(b.Value["category"], "dimension")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
+            List<object> shapes = census.Types.Where((b) => object.Equals(b.Value["category"], "shape")).OrderBy((b) => b.Key).Select((b) => b.Value).Cast<object>().ToList();
             List<object> layers = census.Layers.OrderBy((l) => l.Key, StringComparer.CurrentCultureIgnoreCase).Select((l) => l.Value).Cast<object>().ToList();
             List<object> arrays = census.Arrays.OrderBy((a) => a.Key).Select((a) => a.Value).Cast<object>().ToList();
             Bridge.JsonObject result = new Bridge.JsonObject();

@@ -42,8 +42,8 @@ namespace AlmeNex.Bridge
             {
                 // Past the end of a shorter given token, 0 is compared so that the loop still runs
                 // for the full expected length.
-                var heldByte = i < given.Length ? given[i] : 0;
-                difference |= heldByte ^ expected[i];
+                var givenByte = i < given.Length ? given[i] : 0;
+                difference |= givenByte ^ expected[i];
             }
 
             return difference == 0;

@@ -48,8 +48,8 @@ namespace AlmeNex.Drawing
                 var line = frame.Trim();
                 // Cuts " in path:line" from a frame, so no file paths reach the reply; a frame
                 // without it is kept whole.
-                var file = line.IndexOf(" in ", StringComparison.Ordinal);
-                trace.Add(file > 0 ? line.Substring(0, file) : line);
+                var pathStart = line.IndexOf(" in ", StringComparison.Ordinal);
+                trace.Add(pathStart > 0 ? line.Substring(0, pathStart) : line);
             }
             return trace;
         }
