@@ -227,8 +227,8 @@ internal sealed class Commands
     {
         Bridge.Args arguments = new Bridge.Args(parameters, "params");
         List<string> categories = arguments.Strings("categories", Bridge.Protocol.Categories.Count, Bridge.Protocol.Categories, false);
-        string layerName = arguments.Text("layer", 255, false);
-        string viewName = arguments.Text("view", 255, false);
+        string layerName = arguments.Text("layer", Drawing.DrawingStepReader.MaxSymbolName, false);
+        string viewName = arguments.Text("view", Drawing.DrawingStepReader.MaxSymbolName, false);
         string text = arguments.Text("text", 200, false);
         List<string> ids = arguments.Strings("ids", 5000, null, false);
         int limit = arguments.Integer("limit", 1, 5000, false) ?? 5000;
@@ -440,7 +440,7 @@ internal sealed class Commands
         Bridge.Args arguments = new Bridge.Args(parameters, "params");
         List<string> ids = arguments.Strings("ids", 5000, null, false);
         string action = arguments.OneOf("action", new[] { "select", "zoom", "isolate", "clear" }, true);
-        string viewName = arguments.Text("view", 255, false);
+        string viewName = arguments.Text("view", Drawing.DrawingStepReader.MaxSymbolName, false);
         arguments.RejectOthers();
         if (action == "isolate")
             throw Bridge.BridgeException.Invalid("isolate does not exist in AutoCAD for AlmeNex: AutoCAD hides objects only with its own commands or by changing them; use select or zoom");
@@ -569,7 +569,7 @@ internal sealed class Commands
     Bridge.JsonObject Image(Bridge.JsonObject parameters)
     {
         Bridge.Args arguments = new Bridge.Args(parameters, "params");
-        string viewName = arguments.Text("view", 255, false) ?? "active";
+        string viewName = arguments.Text("view", Drawing.DrawingStepReader.MaxSymbolName, false) ?? "active";
         int width = arguments.Integer("width", 200, 2400, false) ?? 1600;
         arguments.RejectOthers();
 
