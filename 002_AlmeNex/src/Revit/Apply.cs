@@ -612,8 +612,7 @@ namespace AlmeNex.Revit
 
             var type = (RoofType)TypeFor(s.Type, Commands.TypesOf(find, "roof"),
                 document.GetDefaultElementTypeId(ElementTypeGroup.RoofType), "roof", outcome);
-            var lines = new ModelCurveArray();
-            FootPrintRoof roof = document.Create.NewFootPrintRoof(Array(loop), level, type, out lines);
+            FootPrintRoof roof = document.Create.NewFootPrintRoof(Array(loop), level, type, out ModelCurveArray lines);
 
             double slope = s.Slope ?? 0;
             foreach (ModelCurve line in lines)

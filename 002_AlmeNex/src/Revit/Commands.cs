@@ -141,7 +141,7 @@ namespace AlmeNex.Revit
 
             IEnumerable<Element> source;
             if (targets != null)
-                source = targets.Select(find.Element).Where(e => e != null).Cast<Element>();
+                source = targets.Select(find.Element).Where(e => e != null);
             else
             {
                 var collector = new FilteredElementCollector(document).WhereElementIsNotElementType();
@@ -200,7 +200,7 @@ namespace AlmeNex.Revit
             var ids = args.Strings("ids", 500, null, true);
             // At least one id is required, and at most 500; unknown ids are reported under
             // "missing" instead of failing the call.
-            if (ids.Count == 0) throw args.Bad("ids", $"must name 1 to {500} elements");
+            if (ids.Count == 0) throw args.Bad("ids", "must name 1 to 500 elements");
             args.RejectOthers();
 
             var (_, document) = Open();
@@ -274,7 +274,7 @@ namespace AlmeNex.Revit
             "wall" => find.OfClass<WallType>(),
             // Foundation slabs are left out.
             "floor" => find.OfClass<FloorType>()
-                .Where(t => !((FloorType)(object)t).IsFoundationSlab).ToList(),
+                .Where(t => !((FloorType)t).IsFoundationSlab).ToList(),
             "ceiling" => find.OfClass<CeilingType>(),
             "roof" => find.OfClass<RoofType>(),
             "door" => find.Symbols(BuiltInCategory.OST_Doors),

@@ -180,18 +180,18 @@ namespace AlmeNex.Revit
             {
                 // The user height parameter is what is read here, not a height computed from
                 // constraints.
-                json.SetIfPresent("height", Parameters.Length((Wall)element, BuiltInParameter.WALL_USER_HEIGHT_PARAM));
+                json.SetIfPresent("height", Parameters.Length(element, BuiltInParameter.WALL_USER_HEIGHT_PARAM));
                 Wall wall = element as Wall;
                 // A stacked wall has no single thickness.
                 if (wall.WallType != null && wall.WallType.Kind != WallKind.Stacked) json.Set("thickness", Si.M(wall.Width));
             }
             else if (element is Floor)
             {
-                json.SetIfPresent("thickness", Parameters.Length((Floor)element, BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM));
+                json.SetIfPresent("thickness", Parameters.Length(element, BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM));
             }
             else if (element is RoofBase)
             {
-                json.SetIfPresent("thickness", Parameters.Length((RoofBase)element, BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM));
+                json.SetIfPresent("thickness", Parameters.Length(element, BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM));
             }
             else if (element is Ceiling)
             {
@@ -201,8 +201,8 @@ namespace AlmeNex.Revit
             {
                 // Sizes come as instance parameters on some content and as type
                 // parameters on other; both are consulted.
-                json.SetIfPresent("width", First((FamilyInstance)element, type, BuiltInParameter.FAMILY_WIDTH_PARAM, BuiltInParameter.GENERIC_WIDTH, BuiltInParameter.CASEWORK_WIDTH));
-                json.SetIfPresent("height", First((FamilyInstance)element, type, BuiltInParameter.FAMILY_HEIGHT_PARAM, BuiltInParameter.GENERIC_HEIGHT, BuiltInParameter.CASEWORK_HEIGHT));
+                json.SetIfPresent("width", First(element, type, BuiltInParameter.FAMILY_WIDTH_PARAM, BuiltInParameter.GENERIC_WIDTH, BuiltInParameter.CASEWORK_WIDTH));
+                json.SetIfPresent("height", First(element, type, BuiltInParameter.FAMILY_HEIGHT_PARAM, BuiltInParameter.GENERIC_HEIGHT, BuiltInParameter.CASEWORK_HEIGHT));
             }
             return json;
         }
@@ -236,7 +236,7 @@ namespace AlmeNex.Revit
             json.Set("parameters", Parameters.All(document, element));
             Element type = document.GetElement(element.GetTypeId());
             // A missing type yields an empty list, so consumers always get an array here.
-            json.Set("typeParameters", type == null ? new List<object>() : (object)Parameters.All(document, type));
+            json.Set("typeParameters", type == null ? new List<object>() : Parameters.All(document, type));
             // Unlike Element, "host" is always written here, as null when the element is not a
             // hosted family instance.
             json.Set("host", (element as FamilyInstance)?.Host?.UniqueId);
@@ -344,12 +344,11 @@ namespace AlmeNex.Revit
 
         internal JsonObject Type(ElementType type, ElementId defaultId)
         {
-            Element element = type;
             JsonObject json = new JsonObject()
                 .Set("id", type.UniqueId)
                 .Set("elementId", Ids.Value(type.Id))
                 .Set("category", TypeCategory(type))
-                .Set("nativeCategory", Categories.Native(element))
+                .Set("nativeCategory", Categories.Native(type))
                 .Set("family", string.IsNullOrEmpty(type.FamilyName) ? null : type.FamilyName)
                 .Set("name", type.Name)
                 .Set("label", Label(type));
