@@ -999,12 +999,12 @@ namespace AlmeNex.Revit
                 if (current != null && current.Id == type.Id) continue;
 
                 string before = element.UniqueId;
-                ElementId oldTypeId = element.Id;
+                ElementId oldId = element.Id;
                 ElementId newId = element.ChangeTypeId(type.Id);
                 // Some type changes replace the element with a new one, which
                 // deletes the one named; that is refused unless the change set
                 // allows the deletion.
-                if (Ids.Valid(newId) && newId != oldTypeId && allowedDeletions != null
+                if (Ids.Valid(newId) && newId != oldId && allowedDeletions != null
                     && !allowedDeletions.Contains(before))
                     throw new BridgeException("ROLLED_BACK", s.Where
                         + ": Revit replaced " + before + " while changing its type, which this change set may not delete; nothing changed");

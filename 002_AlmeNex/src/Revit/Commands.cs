@@ -575,10 +575,10 @@ namespace AlmeNex.Revit
                     .OrderByDescending(System.IO.File.GetLastWriteTimeUtc).FirstOrDefault();
                 var bytes = System.IO.File.ReadAllBytes(
                     newest ?? throw new BridgeException("FAILED", "Revit exported no image"));
-                int[] s;
-                try { s = Geometry.PngSize(bytes); }
+                int[] pngSize;
+                try { pngSize = Geometry.PngSize(bytes); }
                 catch (ArgumentException reason) { throw new BridgeException("FAILED", "Revit exported no PNG: " + reason.Message); }
-                return new JsonObject().Set("png", Convert.ToBase64String(bytes)).Set("width", s[0]).Set("height", s[1]).Set("view", Forms.View(view));
+                return new JsonObject().Set("png", Convert.ToBase64String(bytes)).Set("width", pngSize[0]).Set("height", pngSize[1]).Set("view", Forms.View(view));
             }
             finally
             {

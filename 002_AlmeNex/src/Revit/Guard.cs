@@ -119,7 +119,7 @@ namespace AlmeNex.Revit
             };
             // Runs after the named entries, so an object category would overwrite any entry for
             // the same key with "object".
-            foreach (var neutral in ObjectCategories) built[neutral] = "object";
+            foreach (var category in ObjectCategories) built[category] = "object";
             return built;
         }
 

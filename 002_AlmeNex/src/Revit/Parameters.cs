@@ -227,18 +227,18 @@ internal static class Parameters
         {
             case StorageType.Double:
                 // Numbers arrive as double only; an integer-typed boxed value is refused here.
-                if (!(value is double length)) throw BridgeException.Invalid(where + ": parameter '" + name + "' needs a number");
+                if (!(value is double amount)) throw BridgeException.Invalid(where + ": parameter '" + name + "' needs a number");
                 var unit = UnitOf(document, parameter);
                 // The number is taken in the same unit Value reports, e.g. 3.0 for a Length means
                 // 3 m, about 9.84 ft internally.
-                accepted = parameter.Set(unit == null ? length : UnitUtils.ConvertToInternalUnits(length, unit.Unit));
+                accepted = parameter.Set(unit == null ? amount : UnitUtils.ConvertToInternalUnits(amount, unit.Unit));
                 break;
 
             case StorageType.Integer:
                 int whole;
                 // Booleans are only taken by yes/no parameters; a yes/no also accepts a whole
                 // number such as 0 or 1.
-                if (value is bool flag && IsYesNo(parameter)) whole = flag ? 1 : 0;
+                if (value is bool yes && IsYesNo(parameter)) whole = yes ? 1 : 0;
                 else if (value is double number && number == Math.Floor(number) && Math.Abs(number) <= int.MaxValue)
                     whole = (int)number;
                 else throw BridgeException.Invalid(where + ": parameter '" + name + "' needs " + (IsYesNo(parameter) ? "true or false" : "a whole number"));
