@@ -101,8 +101,7 @@ namespace AlmeNex.Revit
         // --- Read ----------------------------------------------------------
 
         /// <summary>
-        /// ref: query.selection — the user's current Revit selection, in the
-        /// shape of the elements query.
+        /// The user's current Revit selection, in the shape of the elements query.
         /// </summary>
         private JsonObject Selection(JsonObject parameters)
         {
@@ -235,7 +234,7 @@ namespace AlmeNex.Revit
             return new JsonObject().Set("rooms", rooms);
         }
 
-        /// <summary>ref: catalog.types — the actual vocabulary of this project.</summary>
+        /// <summary>The actual vocabulary of this project.</summary>
         private JsonObject Types(JsonObject parameters)
         {
             var args = new Args(parameters);
@@ -355,8 +354,7 @@ namespace AlmeNex.Revit
         }
 
         /// <summary>
-        /// ref: view.select, view.zoom, view.isolate — make a finding
-        /// visible, and make any earlier isolation go away. The optional view
+        /// Makes a finding visible, and makes any earlier isolation go away. The optional view
         /// is activated first, also for "clear".
         /// </summary>
         private JsonObject Show(JsonObject parameters)
