@@ -74,11 +74,11 @@ namespace AlmeNex.Revit
 
         internal static readonly BuiltInCategory[] ObjectCategories = new BuiltInCategory[]
             {
-                (BuiltInCategory)(-2000080), (BuiltInCategory)(-2001100), (BuiltInCategory)(-2001000), (BuiltInCategory)(-2000151),
-                (BuiltInCategory)(-2001350), (BuiltInCategory)(-2001160), (BuiltInCategory)(-2001120), (BuiltInCategory)(-2001060),
-                (BuiltInCategory)(-2001040), (BuiltInCategory)(-2001140), (BuiltInCategory)(-2001360), (BuiltInCategory)(-2001370),
-                (BuiltInCategory)(-2001180), (BuiltInCategory)(-2002000), (BuiltInCategory)(-2001058), (BuiltInCategory)(-2001043),
-                (BuiltInCategory)(-2001046), (BuiltInCategory)(-2001049),
+                BuiltInCategory.OST_Furniture, BuiltInCategory.OST_FurnitureSystems, BuiltInCategory.OST_Casework, BuiltInCategory.OST_GenericModel,
+                BuiltInCategory.OST_SpecialityEquipment, BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_LightingFixtures, BuiltInCategory.OST_ElectricalFixtures,
+                BuiltInCategory.OST_ElectricalEquipment, BuiltInCategory.OST_MechanicalEquipment, BuiltInCategory.OST_Planting, BuiltInCategory.OST_Entourage,
+                BuiltInCategory.OST_Parking, BuiltInCategory.OST_DetailComponents, BuiltInCategory.OST_Signage, BuiltInCategory.OST_FoodServiceEquipment,
+                BuiltInCategory.OST_MedicalEquipment, BuiltInCategory.OST_FireProtection,
             };
 
         private static readonly System.Collections.Generic.Dictionary<BuiltInCategory, string> Neutral = Build();
