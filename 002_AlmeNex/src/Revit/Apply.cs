@@ -421,7 +421,7 @@ namespace AlmeNex.Revit
                 if (fallback == null || !candidates.Any(c => c.Id == fallback.Id))
                     throw BridgeException.NotFound("no type given and the project has no default "
                         + what + " type; name one with type",
-                        candidates.Select(Forms.Label).OrderBy(l => l, StringComparer.CurrentCultureIgnoreCase).Take(25));
+                        candidates.Select(Forms.Label).OrderBy(l => l, StringComparer.CurrentCultureIgnoreCase).Take(Lookup.Shown));
                 type = fallback;
                 // Whenever the default is used, the step result and the notes both say so.
                 outcome.Extras.Set("defaultType", true);

@@ -15,7 +15,7 @@ namespace AlmeNex.Revit;
 /// </summary>
 internal sealed class Lookup
 {
-    private const int Shown = 25;
+    internal const int Shown = 25;
 
     private readonly Document document;
 
