@@ -223,7 +223,7 @@ namespace AlmeNex.Bridge
                     };
                     // The 1e-6 tolerance catches ends that coincide apart from rounding, not only
                     // exact repeats.
-                    if (Geometry.Distance(step.Start, step.End) < 1e-6)
+                    if (Geometry.Distance(step.Start, step.End) < Geometry.SamePoint)
                     {
                         throw a.Bad("end", "is the same point as start");
                     }
@@ -246,7 +246,7 @@ namespace AlmeNex.Bridge
                     {
                         throw BridgeException.Invalid(where + ": give either height or topLevel");
                     }
-                    if (Geometry.Distance(step.Start, step.End) < 1e-6)
+                    if (Geometry.Distance(step.Start, step.End) < Geometry.SamePoint)
                     {
                         throw a.Bad("end", "is the same point as start");
                     }
@@ -282,7 +282,7 @@ namespace AlmeNex.Bridge
                         // Only neighbouring points are compared, so a path may return to an
                         // earlier point; repeating the previous point would leave a segment of
                         // zero length.
-                        if (Geometry.Distance(step.Points[i - 1], step.Points[i]) < 1e-6)
+                        if (Geometry.Distance(step.Points[i - 1], step.Points[i]) < Geometry.SamePoint)
                         {
                             throw a.Bad(string.Format("points[{0}]", i), "repeats the point before it");
                         }
