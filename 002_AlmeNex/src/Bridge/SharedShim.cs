@@ -110,10 +110,10 @@ namespace AlmeNex.Bridge
                 return 0;
             }
             int removed = 0;
-            string[] names;
+            string[] paths;
             try
             {
-                names = Directory.GetFiles(directory);
+                paths = Directory.GetFiles(directory);
             }
             catch (IOException)
             {
@@ -125,7 +125,7 @@ namespace AlmeNex.Bridge
             {
                 return 0;
             }
-            foreach (string path in names)
+            foreach (string path in paths)
             {
                 int? pid = PidOf(Path.GetFileName(path), product);
                 // Names of other products, foreign files and live processes are left alone; only
@@ -664,16 +664,16 @@ namespace AlmeNex.Bridge
                 }
                 return null;
             }
-            JsonObject parameters = value as JsonObject;
-            if (parameters == null)
+            JsonObject nested = value as JsonObject;
+            if (nested == null)
             {
                 throw Bad(key, "must be an object");
             }
-            if (parameters.Count < minimumProperties)
+            if (nested.Count < minimumProperties)
             {
                 throw Bad(key, $"needs at least {minimumProperties} properties");
             }
-            return parameters;
+            return nested;
         }
         public List<object> List(string key, int minimum, int maximum, bool required = false)
         {
@@ -879,13 +879,13 @@ namespace AlmeNex.Bridge
                 crossings.Sort();
                 // Sorted crossings pair as inside spans: (0,1), (2,3) and so on. An odd leftover
                 // crossing is ignored.
-                for (int index2 = 0; index2 + 1 < crossings.Count; index2 += 2)
+                for (int left = 0; left + 1 < crossings.Count; left += 2)
                 {
-                    double width = crossings[index2 + 1] - crossings[index2];
+                    double width = crossings[left + 1] - crossings[left];
                     if (width > bestWidth)
                     {
                         bestWidth = width;
-                        best = new Xy((crossings[index2] + crossings[index2 + 1]) / 2, cut);
+                        best = new Xy((crossings[left] + crossings[left + 1]) / 2, cut);
                     }
                 }
             }
