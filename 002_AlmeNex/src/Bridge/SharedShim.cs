@@ -443,16 +443,11 @@ namespace AlmeNex.Bridge
             {
                 return null;
             }
-            bool? flag = null;
             if (value is bool)
             {
-                flag = (bool)value;
+                return (bool)value;
             }
-            else
-            {
-                throw Bad(key, "must be true or false");
-            }
-            return flag;
+            throw Bad(key, "must be true or false");
         }
 
         /// <summary>
